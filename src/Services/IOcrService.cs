@@ -1,0 +1,9 @@
+using System.Drawing;
+using System.Text.Json;
+
+namespace PrintSharp.Services;
+
+public interface IOcrService
+{
+    Task<JsonDocument?> Recognise(Bitmap image, CancellationToken cancellationToken);
+}

@@ -16,7 +16,7 @@ if ! pgrep -x spoolsv >/dev/null; then
   pkill -x cupsd || true
   ln -sf /usr/sbin/cupsd /usr/local/sbin/spoolsv
   /usr/local/sbin/spoolsv
-  until LC_ALL=C lpstat -r | grep -qx "scheduler is running"; do sleep 0.5; done
+  timeout 60 bash -c 'until LC_ALL=C lpstat -r | grep -qx "scheduler is running"; do sleep 0.5; done'
 fi
 
 if ! lpstat -p PDF >/dev/null 2>&1; then
@@ -28,5 +28,5 @@ dotnet build PrintSharp.slnx -v quiet -nologo
 
 if ! curl -s -o /dev/null http://127.0.0.1:5080/; then
   nohup dotnet stubs/OcrService/bin/Debug/net10.0/OcrService.dll --urls http://127.0.0.1:5080 >/tmp/ocr-service.log 2>&1 &
-  until curl -s -o /dev/null http://127.0.0.1:5080/; do sleep 0.5; done
+  timeout 60 bash -c 'until curl -s -o /dev/null http://127.0.0.1:5080/; do sleep 0.5; done'
 fi

@@ -25,7 +25,6 @@ typedef struct {
 
 static int pixel_data_size = 0;
 static int line_number = 0;
-static int use_option = 0;
 
 static const char *feeder(void)
 {
@@ -128,11 +127,7 @@ int WT_SetLineNumber(int lines)
     return WT_OK;
 }
 
-int WT_SetUseOption(int option, int e)
-{
-    use_option = option;
-    return WT_OK;
-}
+int WT_SetUseOption(int option, int e) { return WT_OK; }
 
 int WT_GetSerial(char *no)
 {

@@ -18,7 +18,7 @@ public class OcrService(HttpClient httpClient, IConfiguration configuration) : I
 
     public async Task<JsonDocument?> Recognise(Bitmap image, CancellationToken cancellationToken)
     {
-        var png = new MemoryStream();
+        using var png = new MemoryStream();
         image.Save(png, ImageFormat.Png);
         using var content = new ByteArrayContent(png.ToArray());
         content.Headers.ContentType = new MediaTypeHeaderValue("image/png");

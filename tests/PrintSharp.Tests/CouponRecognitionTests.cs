@@ -6,9 +6,6 @@ namespace PrintSharp.Tests;
 
 public class CouponRecognitionTests(ProgramProcess program) : IClassFixture<ProgramProcess>
 {
-    private static async Task<string> ErrorOf(HttpResponseMessage response) =>
-        (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error"]!;
-
     /// <summary>
     /// The next server-sent event: its name and its data.
     /// </summary>
@@ -42,7 +39,7 @@ public class CouponRecognitionTests(ProgramProcess program) : IClassFixture<Prog
         var response = await program.Client.GetAsync("/api/coupon/scan");
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-        Assert.Equal("failed to recognise coupon", await ErrorOf(response));
+        Assert.Equal("failed to recognise coupon", await ProgramProcess.ErrorOf(response));
     }
 
     [Fact]
@@ -54,7 +51,7 @@ public class CouponRecognitionTests(ProgramProcess program) : IClassFixture<Prog
         var response = await withoutOcr.Client.GetAsync("/api/coupon/scan");
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-        Assert.Equal("failed to call OCR service", await ErrorOf(response));
+        Assert.Equal("failed to call OCR service", await ProgramProcess.ErrorOf(response));
     }
 
     [Fact]

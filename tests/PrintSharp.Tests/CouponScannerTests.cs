@@ -40,7 +40,7 @@ public class CouponScannerTests(ProgramProcess program) : IClassFixture<ProgramP
         var second = await program.Client.GetAsync("/api/coupon/scan/preview");
 
         Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
-        Assert.Equal("coupon scanner is already in use", (string)JObject.Parse(await second.Content.ReadAsStringAsync())["error"]!);
+        Assert.Equal("coupon scanner is already in use", await ProgramProcess.ErrorOf(second));
         program.DropSheet("sheet.pgm", ProgramProcess.TextSheet(""));
         Assert.Equal(HttpStatusCode.OK, (await waiting).StatusCode);
     }
@@ -55,7 +55,7 @@ public class CouponScannerTests(ProgramProcess program) : IClassFixture<ProgramP
             var response = await program.Client.GetAsync("/api/coupon/scan/check");
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Equal("failed to check coupon scanner", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error"]!);
+            Assert.Equal("failed to check coupon scanner", await ProgramProcess.ErrorOf(response));
         }
         finally
         {

@@ -18,9 +18,6 @@ public class PrintingTests(ProgramProcess program) : IClassFixture<ProgramProces
     private Task StoreXml(bool printAndStore = false) =>
         SetSettings(new { xml2fs = new { enabled = true, printAndStore, outputDir = _xmlFolder } });
 
-    private static async Task<JObject> ErrorOf(HttpResponseMessage response) =>
-        JObject.Parse(await response.Content.ReadAsStringAsync());
-
     /// <summary>
     /// A PDF of the given pages, each a black rectangle.
     /// </summary>
@@ -91,7 +88,7 @@ public class PrintingTests(ProgramProcess program) : IClassFixture<ProgramProces
         var response = await program.Client.GetAsync("/api/check");
 
         Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
-        Assert.Equal("printer is unavailable", (string)(await ErrorOf(response))["error"]!);
+        Assert.Equal("printer is unavailable", await ProgramProcess.ErrorOf(response));
         await program.Client.DeleteAsync("/api/settings");
     }
 
@@ -117,7 +114,7 @@ public class PrintingTests(ProgramProcess program) : IClassFixture<ProgramProces
         var response = await program.Client.PostAsync("/api/print", new StringContent("no pdf"));
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-        Assert.Equal("internal printer app failure", (string)(await ErrorOf(response))["error"]!);
+        Assert.Equal("internal printer app failure", await ProgramProcess.ErrorOf(response));
     }
 
     [Fact]

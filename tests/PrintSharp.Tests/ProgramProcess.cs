@@ -68,6 +68,12 @@ public sealed class ProgramProcess : IDisposable
         throw new TimeoutException($"waited in vain for {what}");
     }
 
+    /// <summary>
+    /// The "error" of an ApiErrorResponse answer.
+    /// </summary>
+    public static async Task<string> ErrorOf(HttpResponseMessage response) =>
+        (string)Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync())["error"]!;
+
     public int Exit()
     {
         _process.StandardInput.WriteLine("Exit");

@@ -42,14 +42,14 @@ public class CouponController : ControllerBase
     [HttpGet("")]
     public async Task<IActionResult> Scan(CancellationToken reqCancellationToken)
     {
-        var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(reqCancellationToken);
+        using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(reqCancellationToken);
         timeoutCts.CancelAfter(TimeSpan.FromMinutes(1));
 
         var cancellationToken = timeoutCts.Token;
 
         try
         {
-            var bmp = await _couponService.Scan(cancellationToken);
+            using var bmp = await _couponService.Scan(cancellationToken);
 
             if (cancellationToken.IsCancellationRequested)
                 return ApiErrors.RequestTimedOut();
@@ -90,14 +90,14 @@ public class CouponController : ControllerBase
     [HttpGet("preview")]
     public async Task<IActionResult> Preview(CancellationToken reqCancellationToken)
     {
-        var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(reqCancellationToken);
+        using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(reqCancellationToken);
         timeoutCts.CancelAfter(TimeSpan.FromMinutes(1));
 
         var cancellationToken = timeoutCts.Token;
 
         try
         {
-            var bmp = await _couponService.Scan(cancellationToken);
+            using var bmp = await _couponService.Scan(cancellationToken);
 
             if (cancellationToken.IsCancellationRequested)
                 return ApiErrors.RequestTimedOut();
@@ -240,6 +240,10 @@ public class CouponController : ControllerBase
             {
                 _logger.LogError(e, "Failed to recognise coupon on stream");
                 await PushSseEvent("recognitionError", SseErrorCouponRecognitionFailed, cancellationToken);
+            }
+            finally
+            {
+                bmp.Dispose();
             }
         }
 

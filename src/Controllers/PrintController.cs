@@ -151,7 +151,7 @@ public class PrintController : ControllerBase
             var memoryStream = new MemoryStream();
             await request.Body.CopyToAsync(memoryStream);
 
-            var pdfFile = PdfDocument.Load(memoryStream);
+            using var pdfFile = PdfDocument.Load(memoryStream);
 
             if (pdfFile == null)
                 return ApiErrors.InvalidPdfFile("loaded PDF was null");
@@ -219,7 +219,7 @@ public class PrintController : ControllerBase
             await pdfFile.CopyToAsync(pdfStream);
             pdfStream.Position = 0;
 
-            var pdfDocument = PdfDocument.Load(pdfStream);
+            using var pdfDocument = PdfDocument.Load(pdfStream);
 
             if (pdfDocument is null)
                 return ApiErrors.InvalidPdfFile("loaded PDF was null");

@@ -9,13 +9,13 @@ public static class PdfDocumentExtension
 {
     /// <summary>
     /// Pages are rendered lazily, one per step of the enumeration. Each Bitmap depends on its
-    /// MemoryStream, which must stay open as long as the bitmap is used.
+    /// MemoryStream, and is disposed when the enumeration moves on, so use it before the next step.
     /// </summary>
     public static IEnumerable<Bitmap> RenderToBmp(this PdfDocument document, Resolution dpi)
     {
         for (int pageNumber = 0; pageNumber < document.PageCount; pageNumber++)
         {
-            var rendered = document.Render(
+            using var rendered = document.Render(
                 pageNumber,
                 dpi.X,
                 dpi.Y,
@@ -26,7 +26,8 @@ public static class PdfDocumentExtension
 
             rendered.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Bmp);
 
-            yield return new Bitmap(memoryStream);
+            using var bitmap = new Bitmap(memoryStream);
+            yield return bitmap;
         }
     }
 }

@@ -82,8 +82,8 @@ public class PrintService : IPrintService
 
     public bool IsAvailable(string printerName)
     {
-        var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
-        var printers = searcher.Get();
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+        using var printers = searcher.Get();
 
         // An empty WMI result counts as unavailable rather than as an error.
         if (printers is null || printers.Count == 0)

@@ -141,6 +141,9 @@ public class SpoolerWorker : BackgroundService
 
             // Bytes to MB
             var memUsageMB = (int)(processes[0].WorkingSet64 / 1024 / 1024);
+            foreach (var process in processes)
+                process.Dispose();
+
             if (lastMemUsage != memUsageMB)
             {
                 _logger.LogInformation("Print Spooler memory usage: {usage} MB", memUsageMB);

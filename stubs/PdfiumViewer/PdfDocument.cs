@@ -15,7 +15,7 @@ public enum PdfRenderFlags
     Transparent = 1
 }
 
-public class PdfDocument
+public class PdfDocument : IDisposable
 {
     private readonly byte[] _pdf;
 
@@ -65,5 +65,12 @@ public class PdfDocument
         Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
         image.UnlockBits(data);
         return image;
+    }
+
+    /// <summary>
+    /// PDFtoImage opens and closes the document on each call, so no native handle stays to free.
+    /// </summary>
+    public void Dispose()
+    {
     }
 }

@@ -9,16 +9,21 @@ public class ManagementBaseObject(Dictionary<string, object> properties)
     public object this[string propertyName] => properties[propertyName];
 }
 
-public class ManagementObjectCollection(List<ManagementBaseObject> objects) : IEnumerable<ManagementBaseObject>
+public class ManagementObjectCollection(List<ManagementBaseObject> objects) : IEnumerable<ManagementBaseObject>, IDisposable
 {
     public int Count => objects.Count;
 
     public IEnumerator<ManagementBaseObject> GetEnumerator() => objects.GetEnumerator();
 
     Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+    // The answer is read from lpstat whole, so no WMI handle stays open.
+    public void Dispose()
+    {
+    }
 }
 
-public class ManagementObjectSearcher(string queryString)
+public class ManagementObjectSearcher(string queryString) : IDisposable
 {
     public ManagementObjectCollection Get()
     {
@@ -41,5 +46,9 @@ public class ManagementObjectSearcher(string queryString)
         }
         process.WaitForExit();
         return new ManagementObjectCollection(printers);
+    }
+
+    public void Dispose()
+    {
     }
 }

@@ -12,7 +12,7 @@ if ! dpkg -s "${packages[@]}" >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${packages[@]}" >/dev/null
 fi
 
-if ! pgrep -x spoolsv >/dev/null; then
+if ! pidof spoolsv >/dev/null; then
   pkill -x cupsd || true
   ln -sf /usr/sbin/cupsd /usr/local/sbin/spoolsv
   /usr/local/sbin/spoolsv

@@ -3,6 +3,7 @@ using System.Management;
 using System.ComponentModel;
 using System.Text;
 using System.Diagnostics;
+using PrintSharp.Utils;
 
 namespace PrintSharp.Services;
 
@@ -140,7 +141,7 @@ public class SpoolerWorker : BackgroundService
             }
 
             // Bytes to MB
-            var memUsageMB = (int)(processes[0].WorkingSet64 / 1024 / 1024);
+            var memUsageMB = (int)(processes[0].WorkingSet64 / Unit.Megabyte);
             foreach (var process in processes)
                 process.Dispose();
 

@@ -14,7 +14,7 @@ public class SettingsService : ISettingsService
     /// <summary>
     /// Stays empty if the constructor fails before the path is resolved.
     /// </summary>
-    private readonly string _settingsFileFolderPath = "";
+    private readonly string _settingsFilePath = "";
     private AppSettings _settings = new();
 
     public SettingsService(ILogger<SettingsService> logger, ICouponService couponService)
@@ -29,18 +29,18 @@ public class SettingsService : ISettingsService
             // Creates the folder under the roaming AppData directory if it does not exist yet;
             // this is a no-op when it already exists.
             Directory.CreateDirectory(appPath);
-            _settingsFileFolderPath = Path.Combine(appPath, _settingsFile);
+            _settingsFilePath = Path.Combine(appPath, _settingsFile);
 
-            if (!File.Exists(_settingsFileFolderPath))
+            if (!File.Exists(_settingsFilePath))
             {
                 // On first run, a default file is written so later saves have a file in place.
                 // _settings already holds the defaults.
-                WriteSettings(_settingsFileFolderPath, new AppSettings());
+                WriteSettings(_settingsFilePath, new AppSettings());
                 return;
             }
 
             // A file whose content deserializes to null falls back to the defaults.
-            _settings = LoadSettings(_settingsFileFolderPath) ?? new AppSettings();
+            _settings = LoadSettings(_settingsFilePath) ?? new AppSettings();
         }
         catch (Exception e)
         {
@@ -67,7 +67,7 @@ public class SettingsService : ISettingsService
         {
             // The file is written before the in-memory copy is swapped. If the write throws,
             // _settings keeps its old value.
-            WriteSettings(_settingsFileFolderPath, settings);
+            WriteSettings(_settingsFilePath, settings);
 
             // Logs only on a change from off to on, not on every save.
             if (!_settings.CouponScanner.Enabled && settings.CouponScanner.Enabled)

@@ -123,17 +123,17 @@ public class PrintService : IPrintService
         {
             X = 0,
             Y = 0,
-            Width = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PaperSize.Width),
-            Height = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PaperSize.Height)
+            Width = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PaperSize.Width),
+            Height = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PaperSize.Height)
         };
         // The printable area is the part of the page the printer can actually mark, in the same
         // millimetre units as PageArea.
         var printableArea = new Models.PageBox
         {     
-            X = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.X),
-            Y = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Y),
-            Width = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Width),
-            Height = Utils.Convert.HundredsInchesToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Height)
+            X = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.X),
+            Y = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Y),
+            Width = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Width),
+            Height = Utils.Convert.HundredthsOfInchToMillimeters(printerSettings.DefaultPageSettings.PrintableArea.Height)
         };
 
         return new Models.PrinterInfo

@@ -4,5 +4,5 @@ public static class Convert
 {
     private const float MillimetersPerInch = 25.4f;
 
-    public static float HundredsInchesToMillimeters(float hundredsInches) => hundredsInches * MillimetersPerInch / 100;
+    public static float HundredthsOfInchToMillimeters(float hundredthsOfInch) => hundredthsOfInch * MillimetersPerInch / 100;
 }

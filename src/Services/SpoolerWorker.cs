@@ -66,19 +66,19 @@ public class SpoolerWorker : BackgroundService
     {
         var sc = new ServiceController(PRINT_SPOOLER_SERVICE_NAME);
         // Reading Status throws if the service does not exist, which ends this watcher.
-        var lastPrinterSpoolerServiceStatus = sc.Status;
+        var lastPrintSpoolerServiceStatus = sc.Status;
 
-        _logger.LogInformation("Print Spooler status: {status}", lastPrinterSpoolerServiceStatus);
+        _logger.LogInformation("Print Spooler status: {status}", lastPrintSpoolerServiceStatus);
         while (!stoppingToken.IsCancellationRequested)
         {
             // Refresh is required; otherwise Status returns the value cached when the controller
             // was created.
             sc.Refresh();
             var status = sc.Status;
-            if (lastPrinterSpoolerServiceStatus != status)
+            if (lastPrintSpoolerServiceStatus != status)
             {
-                _logger.LogWarning("Print Spooler status changed from {lastStatus} to {status}", lastPrinterSpoolerServiceStatus, status);
-                lastPrinterSpoolerServiceStatus = status;
+                _logger.LogWarning("Print Spooler status changed from {lastStatus} to {status}", lastPrintSpoolerServiceStatus, status);
+                lastPrintSpoolerServiceStatus = status;
             }
             await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
         }

@@ -146,10 +146,8 @@ public class PrintController : ControllerBase
             if (string.IsNullOrWhiteSpace(printerName))
                 return ApiErrors.PrinterNotFound();
 
-            var request = HttpContext.Request;
-
             var memoryStream = new MemoryStream();
-            await request.Body.CopyToAsync(memoryStream);
+            await Request.Body.CopyToAsync(memoryStream);
 
             using var pdfFile = PdfDocument.Load(memoryStream);
 

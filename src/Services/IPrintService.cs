@@ -1,8 +1,5 @@
 using System.Drawing;
-using Microsoft.Win32;
-using PrintSharp.Extensions;
 using PrintSharp.Models;
-using PrintSharp.Utils;
 
 namespace PrintSharp.Services;
 

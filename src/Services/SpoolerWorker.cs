@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using System.Management;
 using System.ComponentModel;
 using System.Text;
 using System.Diagnostics;
